@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Microsoft.Web.WebView2.Core;
 
-namespace NORRALIO {
     internal sealed class DirectHttp : IDirectHttp, IDisposable {
         internal const string AuthOrigin = "https://auth-project.example";
         private const string PublishableKey = "<PUBLISHABLE_KEY>";
@@ -115,4 +114,3 @@ namespace NORRALIO {
         public void Clear() { if (File.Exists(path)) File.Delete(path); }
     }
     internal sealed class AuthLease { internal readonly long Epoch; internal readonly CancellationToken Cancellation; internal AuthLease(long epoch, CancellationToken cancellation) { Epoch = epoch; Cancellation = cancellation; } }
-}

@@ -38,7 +38,7 @@ internal static class DirectConnectionSelfTests {
       bool damaged = false; try { storage.Load(); } catch (CryptographicException) { damaged = true; }
       Assert(damaged, "damaged DPAPI record never becomes a token", results);
       storage.Clear(); Assert(!File.Exists(fileName), "explicit sign out clears saved token", results);
-      foreach (DirectOperation operation in Enum.GetValues(typeof(DirectOperation))) { Uri endpoint = DirectHttp.Endpoint(new DirectRequest { Operation = operation, OrderId = "order-1" }); Assert(endpoint.Scheme == "https" && (endpoint.Host == "backend-project.example" || endpoint.GetLeftPart(UriPartial.Authority) == "https://workshop-prototype.example"), "fixed HTTPS endpoint " + operation, results); }
+      foreach (DirectOperation operation in Enum.GetValues(typeof(DirectOperation))) { Uri endpoint = DirectHttp.Endpoint(new DirectRequest { Operation = operation, OrderId = "order-1" }); Assert(endpoint.Scheme == "https" && (endpoint.Host == "auth-project.example" || endpoint.GetLeftPart(UriPartial.Authority) == "https://orders-data.example"), "fixed HTTPS endpoint " + operation, results); }
       bool badOrder = false; try { DirectHttp.Endpoint(new DirectRequest { Operation = DirectOperation.Read, OrderId = "../auth" }); } catch (ArgumentException) { badOrder = true; }
       Assert(badOrder, "order identifier cannot choose an HTTP endpoint", results);
       Assert(DirectHttp.Endpoint(new DirectRequest { Operation = DirectOperation.Logout }).Query == "?scope=local", "sign out is local session only", results);
