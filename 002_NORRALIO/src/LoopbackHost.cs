@@ -56,15 +56,15 @@ internal sealed class LoopbackHost : IDisposable
                 NetworkStream stream = client.GetStream();
                 byte[] buffer = new byte[MaximumHeaderBytes];
                 int length = 0, end = -1;
-                while (end < 0)
+                while (end < 0 && length < buffer.Length)
                 {
-                    if (length == buffer.Length) { Write(stream, 431, "Request Header Fields Too Large", null, null, false); return; }
                     int read = stream.Read(buffer, length, buffer.Length - length);
                     if (read == 0) return;
                     length += read;
                     end = Encoding.ASCII.GetString(buffer, 0, length).IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 }
-                Respond(stream, Encoding.ASCII.GetString(buffer, 0, end));
+                if (end < 0) Write(stream, 431, "Request Header Fields Too Large", null, null, false);
+                else Respond(stream, Encoding.ASCII.GetString(buffer, 0, end));
                 client.Client.Shutdown(SocketShutdown.Send);
             }
             catch (IOException) { }
