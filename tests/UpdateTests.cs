@@ -1,7 +1,5 @@
 extern alias Norralio;
-using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -23,9 +21,7 @@ public class UpdateTests
         File.WriteAllBytes(installer, bytes);
         bytes[3] ^= 1;
         File.WriteAllBytes(other, bytes);
-        string sha;
-        using (var hash = SHA256.Create()) sha = BitConverter.ToString(hash.ComputeHash(File.ReadAllBytes(installer))).Replace("-", "");
-        File.WriteAllText(manifest, "{\"schemaVersion\":1,\"product\":\"NORRALIO\",\"version\":\"1.6.4\",\"url\":\"https://posodobitve.cyrenex.si/downloads/norralio/NORRALIO-Namestitev-1.6.4.exe\",\"sha256\":\"" + sha + "\",\"sizeBytes\":" + bytes.Length + "}");
+        File.WriteAllText(manifest, Norralio::NativeUpdatesSelfTests.Manifest("1.6.4", Norralio::NativeUpdatesSelfTests.Sha(File.ReadAllBytes(installer)), bytes.Length));
 
         Assert.Equal(0, Programs.Mono("NORRALIO.exe", "--update-package-check", manifest, installer));
         Assert.Equal(1, Programs.Mono("NORRALIO.exe", "--update-package-check", manifest, other));

@@ -27,9 +27,9 @@ internal static class NativeUpdatesSelfTests
         }
     }
 
-    static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", ""); }
+    internal static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", ""); }
 
-    static string Manifest(string version, string sha, long size)
+    internal static string Manifest(string version, string sha, long size)
     {
         return "{\"schemaVersion\":1,\"product\":\"NORRALIO\",\"version\":\"" + version + "\",\"url\":\"https://posodobitve.cyrenex.si/downloads/norralio/NORRALIO-Namestitev-" + version + ".exe\",\"sha256\":\"" + sha + "\",\"sizeBytes\":" + size + "}";
     }
