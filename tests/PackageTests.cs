@@ -1,7 +1,6 @@
 extern alias Generation;
 extern alias Norralio;
 using System;
-using System.Security.Cryptography;
 using System.Text;
 using Xunit;
 
@@ -11,8 +10,7 @@ public class PackageTests
     internal static string Package(string name, string program = "**03.01**SYNTHETIC TEST PROGRAM")
     {
         byte[] bytes = Encoding.ASCII.GetBytes(program);
-        string sha;
-        using (var hash = SHA256.Create()) sha = BitConverter.ToString(hash.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+        string sha = Norralio::ProgramTransfer.Hash(bytes);
         return "{\"schema\":\"norralio-cnc-job-v1\",\"program\":{\"name\":\"" + name + "\",\"base64\":\"" + Convert.ToBase64String(bytes) + "\",\"sha256\":\"" + sha +
             "\"},\"job\":{\"project\":\"Nadstrešek Kranj\",\"orderId\":\"N-2026-041\",\"version\":\"3\",\"sheet\":\"1\",\"material\":\"S235\",\"thickness\":8},\"createdAt\":\"2026-11-02T10:00:00Z\"}";
     }

@@ -21,7 +21,7 @@ public class UpdateTests
         File.WriteAllBytes(installer, bytes);
         bytes[3] ^= 1;
         File.WriteAllBytes(other, bytes);
-        File.WriteAllText(manifest, Norralio::NativeUpdatesSelfTests.Manifest("1.6.4", Norralio::NativeUpdatesSelfTests.Sha(File.ReadAllBytes(installer)), bytes.Length));
+        File.WriteAllText(manifest, Norralio::NativeUpdatesSelfTests.Manifest("1.6.4", Norralio::ProgramTransfer.Hash(File.ReadAllBytes(installer)), bytes.Length));
 
         Assert.Equal(0, Programs.Mono("NORRALIO.exe", "--update-package-check", manifest, installer));
         Assert.Equal(1, Programs.Mono("NORRALIO.exe", "--update-package-check", manifest, other));

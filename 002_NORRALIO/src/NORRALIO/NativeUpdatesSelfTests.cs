@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -26,8 +25,6 @@ internal static class NativeUpdatesSelfTests
             return Task.FromResult(response);
         }
     }
-
-    internal static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", ""); }
 
     internal static string Manifest(string version, string sha, long size)
     {
@@ -58,9 +55,9 @@ internal static class NativeUpdatesSelfTests
             NativeUpdateScheduleSelfTests.Run(check);
 
             byte[] installer = Encoding.ASCII.GetBytes("MZ synthetic NORRALIO installer - not a program");
-            string sha = Sha(installer), valid = Manifest("1.6.4", sha, installer.Length);
+            string sha = ProgramTransfer.Hash(installer), valid = Manifest("1.6.4", sha, installer.Length);
             NativeUpdateManifest manifest = NativeUpdateManifest.Parse(Encoding.UTF8.GetBytes(valid));
-            check(manifest.Version == new Version(1, 6, 4) && manifest.SizeBytes == installer.Length && manifest.Sha256 == sha, "valid manifest is read");
+            check(manifest.Version == new Version(1, 6, 4) && manifest.SizeBytes == installer.Length && manifest.Sha256 == sha.ToUpperInvariant(), "valid manifest is read");
             check(Refused(valid.Replace("\"NORRALIO\"", "\"Other\"")) && Refused(valid.Replace("posodobitve.cyrenex.si", "attacker.invalid")) &&
                 Refused(valid.Replace("1.6.4", "1.6")) && Refused(valid.Replace(sha, sha.Substring(1))) && Refused(Manifest("1.6.4", sha, 0)) &&
                 Refused(valid.Replace("}", ",\"x\":\"1\"}")) && Refused(valid.Replace("\"product\":\"NORRALIO\"", "\"product\":[\"NORRALIO\"]")) &&
