@@ -120,10 +120,10 @@ internal sealed class NativeUpdateClient : IDisposable
         {
             metadataLimit.CancelAfter(TimeSpan.FromSeconds(20));
             using (HttpResponseMessage response = await client.GetAsync(
-                "https://updates.example/downloads/norralio/latest.json",
+                NativeUpdateManifest.ManifestUrl,
                 HttpCompletionOption.ResponseHeadersRead, metadataLimit.Token))
             {
-                CheckResponse(response, "https://updates.example/downloads/norralio/latest.json");
+                CheckResponse(response, NativeUpdateManifest.ManifestUrl);
                 long? length = response.Content.Headers.ContentLength;
                 if (length > 16384 && length.HasValue)
                     throw new InvalidDataException("Opis posodobitve je prevelik.");

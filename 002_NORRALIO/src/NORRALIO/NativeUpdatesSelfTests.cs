@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 internal static class NativeUpdatesSelfTests
 {
-    const string Latest = "https://updates.example/downloads/norralio/latest.json";
+    const string Latest = "https://posodobitve.cyrenex.si/downloads/norralio/latest.json";
 
     sealed class Server : HttpMessageHandler
     {

@@ -16,7 +16,7 @@ static class LocalLauncher
     internal const string AppUrl = AppOrigin + "/narocila";
     internal const string PretokOrigin =
         "https://flow-prototype.example";
-    internal const string UpdatesOrigin = "https://updates.example";
+    internal const string UpdatesOrigin = "https://posodobitve.cyrenex.si";
     static bool loaderConfigured;
 
     [DllImport("kernel32.dll", SetLastError = true)]
