@@ -13,7 +13,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 internal sealed class DesktopWindow : Form {
- private const string LocalOrigin = "http://127.0.0.1:43127";
+ private const string LocalOrigin = LocalLauncher.AppOrigin;
  private const string AccountOrigin = "https://account-portal.example";
 
  private readonly WebView2 local;
@@ -286,7 +286,7 @@ internal sealed class DesktopWindow : Form {
    await local.EnsureCoreWebView2Async(environment);
    if (disposing) return;
    ConfigureView();
-   local.CoreWebView2.Navigate(LocalOrigin + "/narocila");
+   local.CoreWebView2.Navigate(LocalLauncher.AppUrl);
    if (smokeReport == null) return;
    DirectRequest request = new DirectRequest();
    request.Operation = DirectOperation.Read;
@@ -298,7 +298,7 @@ internal sealed class DesktopWindow : Form {
    if (disposing) return;
    status.Text = "Prikaza ni mogoče odpreti.";
    if (smokeReport != null) BeginInvoke(new Action(async () => await FinishSmoke(false, "Native startup: " + ex.GetType().Name)));
-   else MessageBox.Show(this, "NORRALIO ni mogel odpreti prikaza.\n\n" + ex.Message, "NORRALIO lokalno", MessageBoxButtons.OK, MessageBoxIcon.Error);
+   else MessageBox.Show(this, "NORRALIO ni mogel odpreti prikaza.\n\n" + ex.Message, LocalLauncher.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
   }
  }
 
@@ -599,7 +599,7 @@ internal sealed class DesktopWindow : Form {
   try {
    LocalLauncher.OpenGeneration(null);
   } catch (Exception ex) {
-   MessageBox.Show(this, ex.Message, "NORRALIO lokalno", MessageBoxButtons.OK, MessageBoxIcon.Error);
+   MessageBox.Show(this, ex.Message, LocalLauncher.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
   }
  }
 

@@ -45,7 +45,7 @@ using Microsoft.Web.WebView2.Core;
                             int status = (int)response.StatusCode;
                             var failure = DirectNetwork.Response(status, request.Operation);
                             if (failure != null) throw failure;
-                            if (response.Content.Headers.ContentLength > 4000000L) throw new DirectFailure("unavailable", "Odgovor strežnika je prevelik.");
+                            if (response.Content.Headers.ContentLength > DirectJson.MaximumBytes) throw new DirectFailure("unavailable", "Odgovor strežnika je prevelik.");
                             if (status == 204) return new DirectReply { Status = status, Body = new Dictionary<string, object>() };
                             string mediaType = response.Content.Headers.ContentType == null ? null : response.Content.Headers.ContentType.MediaType;
                             if (mediaType != "application/json" && (mediaType == null || !mediaType.EndsWith("+json", StringComparison.OrdinalIgnoreCase))) throw new DirectFailure("unavailable", "Povezava s strežnikom trenutno ni na voljo.");
@@ -53,7 +53,7 @@ using Microsoft.Web.WebView2.Core;
                             using (var destination = new MemoryStream()) {
                                 var buffer = new byte[8192]; int read;
                                 while ((read = await source.ReadAsync(buffer, 0, buffer.Length, timed.Token).ConfigureAwait(false)) != 0) {
-                                    if (destination.Length + read > 4000000L) throw new DirectFailure("unavailable", "Odgovor strežnika je prevelik.");
+                                    if (destination.Length + read > DirectJson.MaximumBytes) throw new DirectFailure("unavailable", "Odgovor strežnika je prevelik.");
                                     destination.Write(buffer, 0, read);
                                 }
                                 Dictionary<string, object> body;

@@ -172,7 +172,7 @@ internal static class LocalHostSelfTests
                 Assert(response.StartsWith("HTTP/1.1 400 "), "request bodies denied", results);
                 string tail = "GET / HTTP/1.1\r\nHost: 127.0.0.1:" + host.Port
                     + "\r\nX-Large: ";
-                response = Send(host, tail + new string('a', 16384 - tail.Length));
+                response = Send(host, tail + new string('a', LoopbackHost.MaximumHeaderBytes - tail.Length));
                 Assert(response.StartsWith("HTTP/1.1 431 ")
                     && response.EndsWith("Request Header Fields Too Large\n"),
                     "bounded request headers", results);

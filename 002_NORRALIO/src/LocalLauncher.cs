@@ -193,10 +193,10 @@ static class LocalLauncher
             "cookies_read_or_copied=false\r\n" +
             "security_bypass_flags=false\r\n" +
             "updates=automatic_check_download_confirmed_restart\r\n" +
-            "update_interval_minutes=5\r\n" +
+            "update_interval_minutes=" + NativeUpdateSchedule.PollMinutes + "\r\n" +
             "update_triggers=startup_focus_network_restored\r\n" +
-            "update_trigger_throttle_seconds=30\r\n" +
-            "update_manifest=" + UpdatesOrigin + "/downloads/norralio/latest.json\r\n" +
+            "update_trigger_throttle_seconds=" + NativeUpdateSchedule.TriggerThrottleSeconds + "\r\n" +
+            "update_manifest=" + NativeUpdateManifest.ManifestUrl + "\r\n" +
             "update_integrity=HTTPS_SHA256\r\n" +
             "update_job_interruption=false\r\n";
     }
@@ -232,7 +232,7 @@ static class LocalLauncher
             if (args.Length == 1 && args[0] == "--runtime-check") return RuntimeVersion() != null ? 0 : 2;
             if (args.Length == 3 && args[0] == "--update-package-check")
             {
-                if (new FileInfo(args[1]).Length > 16384) return 1;
+                if (new FileInfo(args[1]).Length > NativeUpdateManifest.MaximumManifestBytes) return 1;
                 var manifest = NativeUpdateManifest.Parse(File.ReadAllBytes(args[1]));
                 return NativeUpdateClient.VerifyInstaller(args[2], manifest) ? 0 : 1;
             }

@@ -21,7 +21,7 @@ internal static class NativeGenerationSelfTests {
   private static string Envelope(string session, string type, string job) {
     var item = new Dictionary<string, object> { { "channel", "norralio-generation-v1" }, { "session", session }, { "requestId", "12345678-1234-1234-1234-123456789abc" }, { "type", type } };
     if (job != null) item.Add("jobJson", job);
-    return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 7340032 }.Serialize(item);
+    return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = GenerationMessage.MaximumEnvelopeBytes }.Serialize(item);
   }
   private static NativeGeneration Configured(string root, string label, out string target) {
     target = Path.Combine(root, label + "-target"); Directory.CreateDirectory(target);
@@ -44,7 +44,7 @@ internal static class NativeGenerationSelfTests {
       string[] unsafeFixtures = { Envelope(session, "generation-save", null), Envelope(session, "generation-status", package), Envelope(session, "write-file", package),
         Envelope("invalid", "generation-status", null), Envelope(session, "generation-status", null).Replace("\"channel\":", "\"path\":\"C:/Windows\",\"channel\":"),
         Envelope(session, "generation-save", package).Replace("\"channel\":", "\"channel\":\"norralio-generation-v1\",\"channel\":"),
-        Envelope(session, "generation-status", null) + "{}", Envelope(session, "generation-status", null).Replace("norralio-generation-v1", "other"), Envelope(session, "generation-save", new string('x', 3145729)) };
+        Envelope(session, "generation-status", null) + "{}", Envelope(session, "generation-status", null).Replace("norralio-generation-v1", "other"), Envelope(session, "generation-save", new string('x', CncPackage.MaxPackageBytes + 1)) };
       foreach (var fixture in unsafeFixtures) Require(!GenerationMessage.TryParse(fixture, out message), "unsafe, duplicated, oversized or unsupported Generation IPC rejected", results);
 
       var unconfigured = new NativeGeneration(Path.Combine(root, "empty"));

@@ -125,11 +125,11 @@ internal sealed class NativeUpdateClient : IDisposable
             {
                 CheckResponse(response, NativeUpdateManifest.ManifestUrl);
                 long? length = response.Content.Headers.ContentLength;
-                if (length > 16384 && length.HasValue)
+                if (length > NativeUpdateManifest.MaximumManifestBytes && length.HasValue)
                     throw new InvalidDataException("Opis posodobitve je prevelik.");
                 using (Stream stream = await response.Content.ReadAsStreamAsync())
                 {
-                    byte[] json = await ReadBounded(stream, 16384, metadataLimit.Token);
+                    byte[] json = await ReadBounded(stream, NativeUpdateManifest.MaximumManifestBytes, metadataLimit.Token);
                     manifest = NativeUpdateManifest.Parse(json);
                 }
             }
@@ -174,7 +174,7 @@ internal sealed class NativeUpdateClient : IDisposable
                             if (count == 0) break;
                             copied += count;
                             if (copied > manifest.SizeBytes
-                                || copied > 104857600L)
+                                || copied > NativeUpdateManifest.MaximumInstallerBytes)
                                 throw new InvalidDataException(
                                     "Prenos posodobitve je prevelik.");
                             await output.WriteAsync(chunk, 0, count,

@@ -44,7 +44,7 @@ internal static class CncPackageSelfTests {
         foreach (string value in invalid) { Reject(value, "case " + (++caseCount)); }
         Reject(Json(Encoding.ASCII.GetBytes("INVALID-PM-HEADER")), "additional case");
         Reject(Json(new byte[ProgramTransfer.MaxBytes + 1]), "additional case");
-        try { CncPackage.Parse(new byte[3 * 1024 * 1024 + 1]); throw new Exception("Oversized JSON accepted"); } catch (IOException) {}
+        try { CncPackage.Parse(new byte[CncPackage.MaxPackageBytes + 1]); throw new Exception("Oversized JSON accepted"); } catch (IOException) {}
         checks.Add("PASS: schema/name/SHA/base64/PM-header/metadata types/time/duplicates/trailing JSON/size violations rejected");
         string itemOne = "{\"id\":\"P1\",\"revision\":2,\"copy\":1,\"blankId\":\"P1/r2/1/body\",\"label\":\"Plašč\"}";
         string extended = json.Replace("\"job\":{", "\"job\":{\"items\":[" + itemOne + "],\"plate\":{\"width\":3000,\"height\":1500},\"source\":\"Pretok\",")

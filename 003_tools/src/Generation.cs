@@ -262,7 +262,7 @@ internal static class Generation
             File.WriteAllBytes(bad, new byte[0]);
             Reject(delegate { ProgramTransfer.Select(bad); }, "empty accepted");
             bad = Path.Combine(sourceDir, "LARGE.PM1");
-            File.WriteAllBytes(bad, new byte[2097153]);
+            File.WriteAllBytes(bad, new byte[ProgramTransfer.MaxBytes + 1]);
             Reject(delegate { ProgramTransfer.Select(bad); }, "oversize accepted");
             lines.Add("PASS: wrong extension/header, empty and oversized files rejected");
 
@@ -294,7 +294,7 @@ internal static class Generation
             Require(GenerationSettings.LoadAt(settingsPath) == configuredTarget,
                 "saved target not restored without target IO");
             File.WriteAllText(settingsPath, "Y:relative");
-            Require(GenerationSettings.LoadAt(settingsPath) == @"\\192.168.1.5\work",
+            Require(GenerationSettings.LoadAt(settingsPath) == ProgramTransfer.DefaultTarget,
                 "invalid saved target did not fall back");
             lines.Add("PASS: full paths only; local config round-trip with an unprobed offline UNC target");
 

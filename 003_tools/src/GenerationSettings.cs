@@ -23,10 +23,10 @@ static class GenerationSettings
         try
         {
             var info = new FileInfo(path);
-            if (info.Length > 4096) return "\\\\192.168.1.5\\work";
+            if (info.Length > 4096) return ProgramTransfer.DefaultTarget;
             return ProgramTransfer.NormalizeTargetPath(File.ReadAllText(path, Encoding.UTF8).Trim());
         }
-        catch { return "\\\\192.168.1.5\\work"; }
+        catch { return ProgramTransfer.DefaultTarget; }
     }
 
     internal static void SaveAt(string path, string target)
