@@ -493,7 +493,7 @@ internal sealed class DesktopWindow : Form {
    if (DirectJson.Text(message, "type") == "pretok-order") {
     Dictionary<string, object> payload = DirectJson.Value(message, "payload") as Dictionary<string, object>;
     Dictionary<string, object> order = DirectJson.Value(payload, "order") as Dictionary<string, object>;
-    string signature = string.Concat(new object[] { service.Auth.Epoch, ":", DirectJson.Text(snapshot, "actorId"), ":", DirectJson.Text(order, "id"), ":", Convert.ToString(DirectJson.Value(order, "version")) });
+    string signature = service.Auth.Epoch + ":" + DirectJson.Text(snapshot, "actorId") + ":" + DirectJson.Text(order, "id") + ":" + Convert.ToString(DirectJson.Value(order, "version"));
     if (signature != lastOrderSignature) {
      Emit(message);
      lastOrderSignature = signature;
@@ -626,7 +626,7 @@ internal sealed class DesktopWindow : Form {
     preview = "failed: " + ex.GetType().Name;
    }
   }
-  File.WriteAllText(smokeReport, string.Concat(new object[] { success ? "PASS" : "FAIL", " direct WebView2 smoke\r\n", explanation, "\r\nlocal_ready=", state.LocalReady, "\r\nremote_webviews=0\r\nanonymous_api_401=", endpointChecked, "\r\nauth_required=", anonymousReceived, "\r\nprofile=", profile, "\r\npreview=", preview, "\r\n", string.Join("\r\n", smokeEvents.ToArray()), "\r\nNo existing credentials, authentication, preparation report, helper, installation or CNC action used.\r\n" }), new UTF8Encoding(false));
+  File.WriteAllText(smokeReport, (success ? "PASS" : "FAIL") + " direct WebView2 smoke\r\n" + explanation + "\r\nlocal_ready=" + state.LocalReady + "\r\nremote_webviews=0\r\nanonymous_api_401=" + endpointChecked + "\r\nauth_required=" + anonymousReceived + "\r\nprofile=" + profile + "\r\npreview=" + preview + "\r\n" + string.Join("\r\n", smokeEvents.ToArray()) + "\r\nNo existing credentials, authentication, preparation report, helper, installation or CNC action used.\r\n", new UTF8Encoding(false));
   Close();
  }
 

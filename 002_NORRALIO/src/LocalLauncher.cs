@@ -123,7 +123,7 @@ static class LocalLauncher
             options.ReleaseChannels = CoreWebView2ReleaseChannels.Stable;
             return CoreWebView2Environment.GetAvailableBrowserVersionString(null, options);
         }
-        catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) { return null; }
+        catch (WebView2RuntimeNotFoundException) { return null; }
         catch (DllNotFoundException) { return null; }
         catch (BadImageFormatException) { return null; }
     }
@@ -246,7 +246,7 @@ static class LocalLauncher
             {
                 using (var direct = new DirectHttp())
                 {
-                    var reply = direct.Send(new DirectRequest { Operation = DirectOperation.Read }, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                    var reply = direct.Send(new DirectRequest { Operation = DirectOperation.Read }, CancellationToken.None).GetAwaiter().GetResult();
                     var passed = reply.Status == 401;
                     File.WriteAllText(Path.GetFullPath(args[1]), (passed ? "PASS" : "FAIL") + " native direct API readiness\r\n" +
                         "http_status=" + reply.Status + "\r\n" +

@@ -253,7 +253,7 @@ internal static class NativeBridgeSelfTests
 {
     const string Nonce = "12345678-1234-1234-1234-123456789abc";
 
-    static void Assert(bool condition, string name, System.Collections.Generic.List<string> results)
+    static void Assert(bool condition, string name, List<string> results)
     {
         if (!condition) throw new InvalidOperationException("FAIL " + name);
         results.Add("PASS " + name);
@@ -267,7 +267,7 @@ internal static class NativeBridgeSelfTests
 
     internal static int Run(out string report)
     {
-        var results = new System.Collections.Generic.List<string>();
+        var results = new List<string>();
         try
         {
             var session = NativeBridgePolicy.NewSession();

@@ -82,7 +82,7 @@ internal sealed class NativeGeneration {
 
       // Write to the selected volume first. Process termination can leave only
       // an explicit temporary artifact; the final name never needs cleanup.
-      temporary = Path.Combine(folder, "." + "norralio-" + Guid.NewGuid().ToString("N") + ".luftpart");
+      temporary = Path.Combine(folder, ".norralio-" + Guid.NewGuid().ToString("N") + ".luftpart");
       using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) {
         temporaryDurable = true;
         stream.Write(package.ProgramBytes, 0, package.ProgramBytes.Length);

@@ -21,7 +21,7 @@ internal static class NativeGenerationSelfTests {
   private static string Envelope(string session, string type, string job) {
     var item = new Dictionary<string, object> { { "channel", "norralio-generation-v1" }, { "session", session }, { "requestId", "12345678-1234-1234-1234-123456789abc" }, { "type", type } };
     if (job != null) item.Add("jobJson", job);
-    return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = GenerationMessage.MaximumEnvelopeBytes }.Serialize(item);
+    return new JavaScriptSerializer { MaxJsonLength = GenerationMessage.MaximumEnvelopeBytes }.Serialize(item);
   }
   private static NativeGeneration Configured(string root, string label, out string target) {
     target = Path.Combine(root, label + "-target"); Directory.CreateDirectory(target);

@@ -324,26 +324,26 @@ internal sealed class CncPackage
     internal string Name;
     internal string Sha256;
     internal string Summary;
-    private static System.IO.IOException Invalid(string message)
+    private static IOException Invalid(string message)
     {
-        return new System.IO.IOException("Neveljaven paket NORRALIO: " + message);
+        return new IOException("Neveljaven paket NORRALIO: " + message);
     }
 
-    private static System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> ObjectFields(
+    private static Dictionary<string, System.Xml.XmlElement> ObjectFields(
         System.Xml.XmlElement node, params string[] keys)
     {
         return ObjectFields(node, keys, new string[0]);
     }
 
-    private static System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> ObjectFields(
+    private static Dictionary<string, System.Xml.XmlElement> ObjectFields(
         System.Xml.XmlElement node, string[] required, string[] optional)
     {
         if (node == null || node.GetAttribute("type") != "object") throw Invalid("pričakovan je objekt JSON.");
-        System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> result = new System.Collections.Generic.Dictionary<string, System.Xml.XmlElement>(System.StringComparer.Ordinal);
+        Dictionary<string, System.Xml.XmlElement> result = new Dictionary<string, System.Xml.XmlElement>(StringComparer.Ordinal);
         foreach (System.Xml.XmlNode n in node.ChildNodes)
         {
             System.Xml.XmlElement e = n as System.Xml.XmlElement;
-            if (e == null || (System.Array.IndexOf(required, e.Name) < 0 && System.Array.IndexOf(optional, e.Name) < 0) || result.ContainsKey(e.Name)) throw Invalid("neznano ali ponovljeno polje JSON.");
+            if (e == null || (Array.IndexOf(required, e.Name) < 0 && Array.IndexOf(optional, e.Name) < 0) || result.ContainsKey(e.Name)) throw Invalid("neznano ali ponovljeno polje JSON.");
             result.Add(e.Name, e);
         }
         foreach (string key in required) if (!result.ContainsKey(key)) throw Invalid("manjkajo zahtevani podatki.");
@@ -381,10 +381,10 @@ internal sealed class CncPackage
         return value;
     }
 
-    private static System.Collections.Generic.List<System.Xml.XmlElement> ArrayItems(System.Xml.XmlElement node, int min, int max)
+    private static List<System.Xml.XmlElement> ArrayItems(System.Xml.XmlElement node, int min, int max)
     {
         if (node.GetAttribute("type") != "array" || node.ChildNodes.Count < min || node.ChildNodes.Count > max) throw Invalid("neveljavna dolžina seznama.");
-        System.Collections.Generic.List<System.Xml.XmlElement> items = new System.Collections.Generic.List<System.Xml.XmlElement>();
+        List<System.Xml.XmlElement> items = new List<System.Xml.XmlElement>();
         foreach (System.Xml.XmlNode n in node.ChildNodes)
         {
             System.Xml.XmlElement e = n as System.Xml.XmlElement;
@@ -411,9 +411,9 @@ internal sealed class CncPackage
 
     private static void SingleObject(byte[] json)
     {
-        int index = json.Length >= 3 && json[0] == 239 && json[1] == 187 && json[2] == 191 ? 3 : 0;
+        int index = json.Length >= 3 && json[0] == 0xef && json[1] == 0xbb && json[2] == 0xbf ? 3 : 0;
         while (index < json.Length && White(json[index])) index++;
-        if (index == json.Length || json[index] != 123) throw Invalid("pričakovan je en objekt JSON.");
+        if (index == json.Length || json[index] != '{') throw Invalid("pričakovan je en objekt JSON.");
         int depth = 0;
         bool inString = false;
         bool escaped = false;
@@ -423,15 +423,15 @@ internal sealed class CncPackage
             if (inString)
             {
                 if (escaped) escaped = false;
-                else if (b == 92) escaped = true;
-                else if (b == 34) inString = false;
+                else if (b == '\\') escaped = true;
+                else if (b == '"') inString = false;
             }
-            else if (b == 34) inString = true;
-            else if (b == 123 || b == 91)
+            else if (b == '"') inString = true;
+            else if (b == '{' || b == '[')
             {
                 if (++depth > 8) throw Invalid("pregloboko gnezdenje JSON.");
             }
-            else if (b == 125 || b == 93)
+            else if (b == '}' || b == ']')
             {
                 // A valid root closes at depth zero; every later byte is trailing data.
                 if (--depth == 0)
@@ -460,15 +460,15 @@ internal sealed class CncPackage
             doc.XmlResolver = null;
             using (System.Xml.XmlDictionaryReader reader = Reader(json)) doc.Load(reader);
             System.Xml.XmlElement root = doc.DocumentElement;
-            System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> top = ObjectFields(root,
+            Dictionary<string, System.Xml.XmlElement> top = ObjectFields(root,
                 new string[] { "schema", "program", "job", "createdAt" }, new string[] { "validation" });
             if (Text(top["schema"], 40, true) != "norralio-cnc-job-v1") throw Invalid("nepodprta različica sheme.");
-            System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> program = ObjectFields(top["program"], "name", "base64", "sha256");
+            Dictionary<string, System.Xml.XmlElement> program = ObjectFields(top["program"], "name", "base64", "sha256");
             string name = Text(program["name"], 12, true);
-            if (!System.Text.RegularExpressions.Regex.IsMatch(name, @"\AL[A-Za-z0-9]{7}\.PM1\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant))
+            if (!Regex.IsMatch(name, @"\AL[A-Za-z0-9]{7}\.PM1\z", RegexOptions.CultureInvariant))
                 throw Invalid("ime PM mora biti L + 7 črk/številk + .PM1.");
             string hashText = Text(program["sha256"], 64, true);
-            if (!System.Text.RegularExpressions.Regex.IsMatch(hashText, @"\A[0-9a-fA-F]{64}\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant))
+            if (!Regex.IsMatch(hashText, @"\A[0-9a-fA-F]{64}\z", RegexOptions.CultureInvariant))
                 throw Invalid("SHA-256 mora imeti 64 šestnajstiških znakov.");
             string base64 = Text(program["base64"], 2796204, false);
             byte[] programBytes = Convert.FromBase64String(base64);
@@ -477,7 +477,7 @@ internal sealed class CncPackage
             ProgramTransfer.Validate(name, programBytes);
             string actual = ProgramTransfer.Hash(programBytes);
             if (!String.Equals(actual, hashText, StringComparison.OrdinalIgnoreCase)) throw Invalid("SHA-256 se ne ujema z vgrajenim PM.");
-            System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> job = ObjectFields(top["job"],
+            Dictionary<string, System.Xml.XmlElement> job = ObjectFields(top["job"],
                 new string[] { "project", "orderId", "version", "sheet", "material", "thickness" },
                 new string[] { "items", "plate", "source" });
             string projectName = Text(job["project"], 300, true);
@@ -488,10 +488,10 @@ internal sealed class CncPackage
             double thickness = PositiveNumber(job["thickness"]);
             string createdText = Text(top["createdAt"], 40, true);
             // Accept only ISO-8601 UTC values that the platform parses with explicit Z.
-            if (!System.Text.RegularExpressions.Regex.IsMatch(createdText,
+            if (!Regex.IsMatch(createdText,
                 @"\A\d{4}-\d{2}-\d{2}T\d{2}:\d{2}:\d{2}(\.\d{1,7})?Z\z") ||
                 !DateTimeOffset.TryParse(createdText, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out System.DateTimeOffset createdAt))
+                System.Globalization.DateTimeStyles.None, out DateTimeOffset createdAt))
             {
                 throw Invalid("createdAt mora biti veljaven čas ISO UTC (Z).");
             }
@@ -502,24 +502,24 @@ internal sealed class CncPackage
             if (job.ContainsKey("source")) summary.AppendLine("Vir: " + Text(job["source"], 150, true, true));
             if (job.ContainsKey("plate"))
             {
-                System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> plate = ObjectFields(job["plate"], "width", "height");
+                Dictionary<string, System.Xml.XmlElement> plate = ObjectFields(job["plate"], "width", "height");
                 summary.AppendLine("Velikost plošče: " + PositiveNumber(plate["width"]).ToString("G", System.Globalization.CultureInfo.InvariantCulture) + " × " + PositiveNumber(plate["height"]).ToString("G", System.Globalization.CultureInfo.InvariantCulture) + " mm");
             }
             if (job.ContainsKey("items"))
             {
-                System.Collections.Generic.List<System.Xml.XmlElement> items = ArrayItems(job["items"], 0, 255);
+                List<System.Xml.XmlElement> items = ArrayItems(job["items"], 0, 255);
                 summary.AppendLine("Kosi v paketu: " + items.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 foreach (System.Xml.XmlElement item in items)
                 {
-                    System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> itemFields = ObjectFields(item, "id", "revision", "copy", "blankId", "label");
+                    Dictionary<string, System.Xml.XmlElement> itemFields = ObjectFields(item, "id", "revision", "copy", "blankId", "label");
                     summary.AppendLine(Text(itemFields["id"], 100, true) + " | r" + PositiveInteger(itemFields["revision"]).ToString("G", System.Globalization.CultureInfo.InvariantCulture) + " | kos " + PositiveInteger(itemFields["copy"]).ToString("G", System.Globalization.CultureInfo.InvariantCulture) + " | " + Text(itemFields["blankId"], 300, true) + " | " + Text(itemFields["label"], 400, true, true));
                 }
             }
             if (top.ContainsKey("validation"))
             {
-                System.Collections.Generic.Dictionary<string, System.Xml.XmlElement> validation = ObjectFields(top["validation"], "mode", "machineTested", "contours", "offsetMm", "sheetMm");
+                Dictionary<string, System.Xml.XmlElement> validation = ObjectFields(top["validation"], "mode", "machineTested", "contours", "offsetMm", "sheetMm");
                 if (Text(validation["mode"], 30, true) != "first-trial" || validation["machineTested"].GetAttribute("type") != "boolean" || validation["machineTested"].InnerText != "false" || PositiveInteger(validation["contours"]) > 255 || PositiveNumber(validation["offsetMm"]) != 0.6) throw Invalid("nepodprti podatki preverjanja.");
-                System.Collections.Generic.List<System.Xml.XmlElement> sheetMm = ArrayItems(validation["sheetMm"], 2, 2);
+                List<System.Xml.XmlElement> sheetMm = ArrayItems(validation["sheetMm"], 2, 2);
                 PositiveNumber(sheetMm[0]); PositiveNumber(sheetMm[1]);
                 summary.AppendLine("Status priprave: prvi preizkus; brez fizičnega preverjanja na CNC.");
             }
@@ -529,11 +529,11 @@ internal sealed class CncPackage
         {
             throw Invalid("JSON ni veljaven. " + ex.Message);
         }
-        catch (System.FormatException)
+        catch (FormatException)
         {
             throw Invalid("base64 ali številčni zapis ni veljaven.");
         }
-        catch (System.ArgumentException)
+        catch (ArgumentException)
         {
             throw Invalid("kodiranje JSON ni veljavno.");
         }
@@ -541,25 +541,25 @@ internal sealed class CncPackage
 
     internal static string LocalPath(string path)
     {
-        if (String.IsNullOrWhiteSpace(path) || !System.Text.RegularExpressions.Regex.IsMatch(path, @"\A[A-Za-z]:[\\/]"))
+        if (String.IsNullOrWhiteSpace(path) || !Regex.IsMatch(path, @"\A[A-Za-z]:[\\/]"))
             throw Invalid("paket mora biti lokalna datoteka s polno potjo.");
-        string full = System.IO.Path.GetFullPath(path);
-        System.IO.DriveType type = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(full)).DriveType;
-        if (type != System.IO.DriveType.Fixed && type != System.IO.DriveType.Removable)
+        string full = Path.GetFullPath(path);
+        DriveType type = new DriveInfo(Path.GetPathRoot(full)).DriveType;
+        if (type != DriveType.Fixed && type != DriveType.Removable)
             throw Invalid("odpiranje paketa z omrežnega pogona ni dovoljeno; najprej ga shrani lokalno.");
-        string root = System.IO.Path.GetPathRoot(full);
+        string root = Path.GetPathRoot(full);
         string[] parts = full.Substring(root.Length).Split(new char[] { '\\', '/' },
             StringSplitOptions.RemoveEmptyEntries);
         foreach (string part in parts)
         {
-            root = System.IO.Path.Combine(root, part);
+            root = Path.Combine(root, part);
             try
             {
-                if ((System.IO.File.GetAttributes(root) & System.IO.FileAttributes.ReparsePoint) != 0)
+                if ((File.GetAttributes(root) & FileAttributes.ReparsePoint) != 0)
                     throw Invalid("povezane mape ali datoteke niso podprte.");
             }
-            catch (System.IO.FileNotFoundException) { break; }
-            catch (System.IO.DirectoryNotFoundException) { break; }
+            catch (FileNotFoundException) { break; }
+            catch (DirectoryNotFoundException) { break; }
         }
         return full;
     }
@@ -567,14 +567,14 @@ internal sealed class CncPackage
     internal static CncPackage Read(string path)
     {
         string full = LocalPath(path);
-        if (!String.Equals(System.IO.Path.GetExtension(full), ".luftcnc",
+        if (!String.Equals(Path.GetExtension(full), ".luftcnc",
             StringComparison.OrdinalIgnoreCase))
         {
             throw Invalid("izberi datoteko .luftcnc.");
         }
         byte[] bytes;
-        using (System.IO.FileStream stream = new System.IO.FileStream(full,
-            System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+        using (FileStream stream = new FileStream(full,
+            FileMode.Open, FileAccess.Read, FileShare.Read))
         {
             if (stream.Length < 1 || stream.Length > MaxPackageBytes)
                 throw Invalid("dokument mora imeti največ 3 MB.");
@@ -592,7 +592,7 @@ internal sealed class CncPackage
 
     internal SelectedProgram Stage()
     {
-        string parent = System.IO.Path.Combine(
+        string parent = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "NORRALIO-CNC", "Jobs");
         return StageAt(parent);
@@ -601,12 +601,12 @@ internal sealed class CncPackage
     internal SelectedProgram StageAt(string root)
     {
         string parent = LocalPath(root);
-        System.IO.Directory.CreateDirectory(parent);
-        string dir = System.IO.Path.Combine(parent, Guid.NewGuid().ToString("N"));
-        if (System.IO.Directory.Exists(dir)) throw Invalid("lokalna mapa že obstaja.");
-        System.IO.Directory.CreateDirectory(dir);
-        string programPath = System.IO.Path.Combine(dir, Name);
-        string jsonPath = System.IO.Path.Combine(dir, "job.luftcnc");
+        Directory.CreateDirectory(parent);
+        string dir = Path.Combine(parent, Guid.NewGuid().ToString("N"));
+        if (Directory.Exists(dir)) throw Invalid("lokalna mapa že obstaja.");
+        Directory.CreateDirectory(dir);
+        string programPath = Path.Combine(dir, Name);
+        string jsonPath = Path.Combine(dir, "job.luftcnc");
         WriteNew(programPath, ProgramBytes);
         WriteNew(jsonPath, JsonBytes);
         SelectedProgram selected = ProgramTransfer.Select(programPath);
@@ -617,8 +617,8 @@ internal sealed class CncPackage
 
     private static void WriteNew(string path, byte[] bytes)
     {
-        using (System.IO.FileStream stream = new System.IO.FileStream(path, System.IO.FileMode.CreateNew,
-            System.IO.FileAccess.Write, System.IO.FileShare.None))
+        using (FileStream stream = new FileStream(path, FileMode.CreateNew,
+            FileAccess.Write, FileShare.None))
         {
             stream.Write(bytes, 0, bytes.Length);
             stream.Flush(true);

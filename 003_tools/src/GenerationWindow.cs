@@ -20,8 +20,8 @@ sealed class GenerationWindow : Form
     {
         Text = "NORRALIO Generation · paketi CNC · 1.6.3";
         StartPosition = FormStartPosition.CenterScreen;
-        MinimumSize = new System.Drawing.Size(850, 780);
-        Size = new System.Drawing.Size(1060, 880);
+        MinimumSize = new Size(850, 780);
+        Size = new Size(1060, 880);
         Font = new Font("Segoe UI", 10F);
         AutoScaleMode = AutoScaleMode.Dpi;
         Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
@@ -169,7 +169,7 @@ sealed class GenerationWindow : Form
                 var outcome = await Task.Run(() => ProgramTransfer.Send(current, destination));
                 files.Items[i].SubItems[2].Text = outcome.Message;
                 files.Items[i].Tag = current.Path + "\r\n" + current.PackageSummary + "\r\nCilj: " + outcome.Destination + "\r\nSHA-256: " + outcome.Hash + "\r\n" + outcome.Message;
-                files.Items[i].ForeColor = outcome.Verified ? System.Drawing.Color.DarkGreen : System.Drawing.Color.DarkRed;
+                files.Items[i].ForeColor = outcome.Verified ? Color.DarkGreen : Color.DarkRed;
                 if (!outcome.Verified) failed++;
                 else if (outcome.AlreadyPresent) duplicate++; else added++;
             }
