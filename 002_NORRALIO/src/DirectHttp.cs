@@ -88,25 +88,25 @@ using Microsoft.Web.WebView2.Core;
         public string Load() {
             if (!File.Exists(path)) return null;
             if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0 || new FileInfo(path).Length > 65536) throw new IOException("Neveljaven shranjen račun.");
-            byte[] protected_ = null;
+            byte[] plain = null;
             try {
-                protected_ = System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                string token = new UTF8Encoding(false, true).GetString(protected_);
+                plain = System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                string token = new UTF8Encoding(false, true).GetString(plain);
                 if (!ValidToken(token)) throw new System.Security.Cryptography.CryptographicException("Neveljaven shranjen račun.");
                 return token;
             }
-            finally { if (protected_ != null) Array.Clear(protected_, 0, protected_.Length); }
+            finally { if (plain != null) Array.Clear(plain, 0, plain.Length); }
         }
         public void Save(string token) {
             if (!ValidToken(token)) throw new ArgumentException("Neveljavna prijava.");
             EnsureDirectory();
             byte[] plain = Encoding.UTF8.GetBytes(token);
-            byte[] protected_;
-            try { protected_ = System.Security.Cryptography.ProtectedData.Protect(plain, Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser); }
+            byte[] encrypted;
+            try { encrypted = System.Security.Cryptography.ProtectedData.Protect(plain, Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser); }
             finally { Array.Clear(plain, 0, plain.Length); }
             var destination = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try {
-                using (var stream = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { stream.Write(protected_, 0, protected_.Length); stream.Flush(true); }
+                using (var stream = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { stream.Write(encrypted, 0, encrypted.Length); stream.Flush(true); }
                 if (File.Exists(path)) { if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("Neveljaven shranjen račun."); File.Replace(destination, path, null); }
                 else File.Move(destination, path);
             } finally { if (File.Exists(destination)) File.Delete(destination); }
