@@ -41,7 +41,7 @@ internal sealed class DirectAuth : IDisposable
         this.store = store;
         try { refresh = store.Load(); }
         // An unreadable DPAPI container or file is a recoverable
-        // logged-out starting state (spec s7.4), not an abort at
+        // logged-out starting state, not an abort at
         // construction.
         catch (Exception e)
         {
@@ -115,7 +115,7 @@ internal sealed class DirectAuth : IDisposable
             // A failed clear (locked file, missing permissions,
             // unwritable app data) must not let a different
             // identity replace this session and keep the old
-            // durable token beside it (spec s7.3/s7.5).
+            // durable token beside it.
             catch (Exception e)
             {
                 if (!(e is System.IO.IOException)
@@ -134,7 +134,7 @@ internal sealed class DirectAuth : IDisposable
     }
 
     // Log-in failures use the password (invalid-credential)
-    // vocabulary (spec s7.8): a 401 is bad credentials, 429 is
+    // vocabulary: a 401 is bad credentials, 429 is
     // rate limiting, and only 5xx / network is unavailability.
     private static DirectFailure AuthError(int status)
     {
@@ -252,7 +252,7 @@ internal sealed class DirectAuth : IDisposable
     // the current one if it is already good. A 401 from the API
     // passes rejectedToken so a concurrently refreshed token is
     // reused instead of triggering a second refresh. Singleflight
-    // under the token-state lock (spec s7.5).
+    // under the token-state lock.
     internal Task<string> Access(string rejectedToken)
     {
         return Access(Capture(), rejectedToken);
@@ -299,9 +299,9 @@ internal sealed class DirectAuth : IDisposable
             if (reply.Status != 200)
             {
                 // 400/401/403 terminate the local session only when
-                // REQUEST_EPOCH still matches (expected-epoch
+                // the request's epoch still matches (expected-epoch
                 // logout); 429/5xx leave it active and are
-                // displayed as unavailable (spec s7.8).
+                // displayed as unavailable.
                 if (reply.Status == 400 || reply.Status == 401
                     || reply.Status == 403)
                 {
@@ -365,7 +365,7 @@ internal sealed class DirectAuth : IDisposable
         {
             disposed = true;
             // A late refresh/sign-in cannot publish a secret
-            // into a disposed instance (spec s7.2/s7.7).
+            // into a disposed instance.
             epoch++;
             lifetime.Cancel();
             access = refresh = email = null;
